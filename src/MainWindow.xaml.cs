@@ -71,8 +71,11 @@ namespace WpfApp1
         {
             AppEntry Entry = new AppEntry();
             bool hasApp = false;
-            while (xR.Read())
+            // Set after a field is read, when the reader already stands on the next node.
+            bool onNextNode = false;
+            while (onNextNode || xR.Read())
             {
+                onNextNode = false;
                 switch (xR.NodeType)
                 {
                     case XmlNodeType.Element:
@@ -84,10 +87,11 @@ namespace WpfApp1
                                 try
                                 {
                                     // ReadElementContentAsString moves the reader past the end
-                                    // tag. If it fails, the property stays null and reading goes
-                                    // on.
+                                    // tag, onto the next node, which the loop must not skip. If it
+                                    // fails, the property stays null and reading goes on.
                                     Entry.AppName = xR.ReadElementContentAsString();
                                     hasApp = true;
+                                    onNextNode = true;
                                 }
                                 catch
                                 {
@@ -98,6 +102,7 @@ namespace WpfApp1
                                 try
                                 {
                                     Entry.CustomScriptFolder = xR.ReadElementContentAsString();
+                                    onNextNode = true;
                                 }
                                 catch
                                 {
@@ -108,6 +113,7 @@ namespace WpfApp1
                                 try
                                 {
                                     Entry.InstallerFolder = xR.ReadElementContentAsString();
+                                    onNextNode = true;
                                 }
                                 catch
                                 {
@@ -118,6 +124,7 @@ namespace WpfApp1
                                 try
                                 {
                                     Entry.Installer = xR.ReadElementContentAsString();
+                                    onNextNode = true;
                                 }
                                 catch
                                 {
@@ -128,6 +135,7 @@ namespace WpfApp1
                                 try
                                 {
                                     Entry.InstallerOptions = xR.ReadElementContentAsString();
+                                    onNextNode = true;
                                 }
                                 catch
                                 {
@@ -138,6 +146,7 @@ namespace WpfApp1
                                 try
                                 {
                                     Entry.Package = xR.ReadElementContentAsString();
+                                    onNextNode = true;
                                 }
                                 catch
                                 {
@@ -148,6 +157,7 @@ namespace WpfApp1
                                 try
                                 {
                                     Entry.TimeoutInMinutes = xR.ReadElementContentAsString();
+                                    onNextNode = true;
                                 }
                                 catch
                                 {
@@ -160,6 +170,7 @@ namespace WpfApp1
                                     // Cmdlet and Enabled are lowercased on load, and again on
                                     // save.
                                     Entry.Cmdlet = xR.ReadElementContentAsString().ToLower();
+                                    onNextNode = true;
                                 }
                                 catch
                                 {
@@ -170,6 +181,7 @@ namespace WpfApp1
                                 try
                                 {
                                     Entry.Enabled = xR.ReadElementContentAsString().ToLower();
+                                    onNextNode = true;
                                 }
                                 catch
                                 {
@@ -261,8 +273,11 @@ namespace WpfApp1
                     using (XmlReader xR = XmlReader.Create(inStream, new XmlReaderSettings { CloseInput = true }))
                     {
                         // Cleared inside the using block, only after the file has opened, so a
-                        // reload replaces the list instead of appending to it.
+                        // reload replaces the list instead of appending to it, and the boxes show
+                        // only this file's attributes.
                         _AppList.Clear();
+                        VMName.Text = "";
+                        OutputPath.Text = "";
                         while (xR.Read())
                         {
                             switch (xR.NodeType)
