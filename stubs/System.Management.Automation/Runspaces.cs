@@ -82,10 +82,7 @@ namespace System.Management.Automation.Runspaces
             this.runspace = runspace;
         }
 
-        public bool HadErrors
-        {
-            get { return !Error.EndOfPipeline; }
-        }
+        public bool HadErrors { get; private set; }
 
         /// <summary>
         /// Runs each command by name with its parameters. A command that no imported module holds
@@ -103,6 +100,7 @@ namespace System.Management.Automation.Runspaces
                 }
                 AutoSequencer.NewBatchAppVSequencerPackages(command.Parameters, output, Error);
             }
+            HadErrors = !Error.EndOfPipeline;
             return output;
         }
     }
