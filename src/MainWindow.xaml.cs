@@ -88,12 +88,13 @@ namespace WpfApp1
                                 {
                                     // ReadElementContentAsString moves the reader past the end
                                     // tag, onto the next node, which the loop must not skip. If it
-                                    // fails, the property stays null and reading goes on.
+                                    // fails, the property stays null and reading goes on, unless
+                                    // the file is malformed there: that error goes up to the load.
                                     Entry.AppName = xR.ReadElementContentAsString();
                                     hasApp = true;
                                     onNextNode = true;
                                 }
-                                catch
+                                catch when (xR.ReadState != ReadState.Error)
                                 {
 
                                 }
@@ -104,7 +105,7 @@ namespace WpfApp1
                                     Entry.CustomScriptFolder = xR.ReadElementContentAsString();
                                     onNextNode = true;
                                 }
-                                catch
+                                catch when (xR.ReadState != ReadState.Error)
                                 {
 
                                 }
@@ -115,7 +116,7 @@ namespace WpfApp1
                                     Entry.InstallerFolder = xR.ReadElementContentAsString();
                                     onNextNode = true;
                                 }
-                                catch
+                                catch when (xR.ReadState != ReadState.Error)
                                 {
 
                                 }
@@ -126,7 +127,7 @@ namespace WpfApp1
                                     Entry.Installer = xR.ReadElementContentAsString();
                                     onNextNode = true;
                                 }
-                                catch
+                                catch when (xR.ReadState != ReadState.Error)
                                 {
 
                                 }
@@ -137,7 +138,7 @@ namespace WpfApp1
                                     Entry.InstallerOptions = xR.ReadElementContentAsString();
                                     onNextNode = true;
                                 }
-                                catch
+                                catch when (xR.ReadState != ReadState.Error)
                                 {
 
                                 }
@@ -148,7 +149,7 @@ namespace WpfApp1
                                     Entry.Package = xR.ReadElementContentAsString();
                                     onNextNode = true;
                                 }
-                                catch
+                                catch when (xR.ReadState != ReadState.Error)
                                 {
 
                                 }
@@ -159,7 +160,7 @@ namespace WpfApp1
                                     Entry.TimeoutInMinutes = xR.ReadElementContentAsString();
                                     onNextNode = true;
                                 }
-                                catch
+                                catch when (xR.ReadState != ReadState.Error)
                                 {
 
                                 }
@@ -172,7 +173,7 @@ namespace WpfApp1
                                     Entry.Cmdlet = xR.ReadElementContentAsString().ToLower();
                                     onNextNode = true;
                                 }
-                                catch
+                                catch when (xR.ReadState != ReadState.Error)
                                 {
 
                                 }
@@ -183,7 +184,7 @@ namespace WpfApp1
                                     Entry.Enabled = xR.ReadElementContentAsString().ToLower();
                                     onNextNode = true;
                                 }
-                                catch
+                                catch when (xR.ReadState != ReadState.Error)
                                 {
 
                                 }
@@ -358,6 +359,15 @@ namespace WpfApp1
                     }
                 }
             }
+            catch (XmlException ex)
+            {
+                // A list that is malformed partway is not kept in part, so it cannot be saved or run.
+                _AppList.Clear();
+                UpdatePkgCountInfo();
+                RunButton.IsEnabled = false;
+                SetDisplayEditingMode(false);
+                MessageBox.Show(ex.Message, "ERROR in AutoSequencerXmlEditor", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             catch
             {
 
@@ -493,12 +503,16 @@ namespace WpfApp1
 
         private void Save_File(object sender, RoutedEventArgs e)
         {
-            // Reloading after the save makes the grid show what was actually written. This
-            // includes lowercased values and dropping entries that have no AppName.
-            Save_File_Action();
-            Load_File_Action();
+            // Reloading the saved file after the save makes the grid show what was actually
+            // written. This includes lowercased values and dropping entries that have no AppName.
+            // A failed save keeps the edits on screen.
+            if (Save_File_Action())
+            {
+                FileSelectionList.SelectedItem = Loaded_Filename;
+                Load_File_Action();
+            }
         }
-        private void Save_File_Action()
+        private bool Save_File_Action()
         {
             try
             {
@@ -509,9 +523,10 @@ namespace WpfApp1
                 outSettings.Indent = true;
                 outSettings.IndentChars = "\t";
                 outSettings.NewLineOnAttributes = false;
-                // Overwrites the file that was last loaded. Loaded_Filename is set only by a load
-                // that succeeded.
-                using (XmlWriter xW = XmlWriter.Create(Loaded_Filename, outSettings))
+                // Overwrites the file that was last loaded, once the whole list is written.
+                // Loaded_Filename is set only by a load that succeeded.
+                MemoryStream outStream = new MemoryStream();
+                using (XmlWriter xW = XmlWriter.Create(outStream, outSettings))
                 {
                     xW.WriteStartDocument();
                     XmlWriteWhiteSpace(xW, true, 0);
@@ -575,10 +590,13 @@ namespace WpfApp1
                     xW.WriteEndDocument();
                     xW.Close();
                 }
+                File.WriteAllBytes(Loaded_Filename, outStream.ToArray());
+                return true;
             }
-            catch
+            catch (Exception ex)
             {
-
+                MessageBox.Show(ex.Message, "ERROR in AutoSequencerXmlEditor", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
 
@@ -588,9 +606,13 @@ namespace WpfApp1
 
         private void Run_Button_Click(object sender, RoutedEventArgs e)
         {
-            // The run reads the file from disk, so the edits are saved and reloaded first. The
-            // reload also refreshes sFilename, sVMName and sOutputPath from the file.
-            Save_File_Action();
+            // The run reads the file from disk, so the edits are saved and the saved file reloaded
+            // first. The reload also refreshes sFilename, sVMName and sOutputPath from the file.
+            if (!Save_File_Action())
+            {
+                return;
+            }
+            FileSelectionList.SelectedItem = Loaded_Filename;
             Load_File_Action();
             StartRun_Holder srh = new StartRun_Holder(sFilename,sVMName,sOutputPath);
             // Keeps the holder referenced for as long as the window lives.

@@ -60,14 +60,15 @@ namespace WpfApp1
                 // thread that already has a name would throw, hence the check above.
                 Thread.CurrentThread.Name = "Run " + serialid.ToString();
             }
+            Runspace thisRunspace = null;
             try
             {
-                // Each run gets its own runspace, so the policy and module set below apply only to
-                // this run.
-                Runspace thisRunspace = RunspaceFactory.CreateRunspace(RunspaceConfiguration.Create());
+                // Each run gets its own runspace, so the module imported below applies only to this
+                // run. The policy is set for this process alone, not for the machine.
+                thisRunspace = RunspaceFactory.CreateRunspace(RunspaceConfiguration.Create());
                 thisRunspace.Open();
                 RunspaceInvoke scriptInvoker = new RunspaceInvoke(thisRunspace);
-                scriptInvoker.Invoke("set-executionpolicy -ExecutionPolicy Unrestricted -Force");
+                scriptInvoker.Invoke("set-executionpolicy -Scope Process -ExecutionPolicy Unrestricted -Force");
                 scriptInvoker.Invoke("Import-Module AutoSequencer");
 
                 Pipeline pipeline = thisRunspace.CreatePipeline();
@@ -126,6 +127,14 @@ namespace WpfApp1
                 // its message text.
                 Error = true;
                 Message = ex.Message;
+            }
+            finally
+            {
+                // Disposing the runspace closes it with its pipelines and releases its engine.
+                if (thisRunspace != null)
+                {
+                    thisRunspace.Dispose();
+                }
             }
         }
         

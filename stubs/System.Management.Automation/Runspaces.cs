@@ -22,7 +22,7 @@ namespace System.Management.Automation.Runspaces
         }
     }
 
-    public class Runspace
+    public class Runspace : IDisposable
     {
         internal readonly HashSet<string> ImportedModules = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -33,6 +33,14 @@ namespace System.Management.Automation.Runspaces
         public Pipeline CreatePipeline()
         {
             return new Pipeline(this);
+        }
+
+        /// <summary>
+        /// Closes the runspace: the modules imported into it are gone.
+        /// </summary>
+        public void Dispose()
+        {
+            ImportedModules.Clear();
         }
     }
 
