@@ -399,8 +399,6 @@ namespace WpfApp1
 
         private void But_Dependency(object sender, RoutedEventArgs e)
         {
-            var gridparent = (sender as Button).Parent;
-            var rowparent = ((Grid)gridparent).Parent;
             // Uses the ListView's selected row and does nothing when no row is selected.
             int iLoop = MiddleDisplay.SelectedIndex;
             if (iLoop == -1)
@@ -617,7 +615,7 @@ namespace WpfApp1
             StartRun_Holder srh = new StartRun_Holder(sFilename,sVMName,sOutputPath);
             // Keeps the holder referenced for as long as the window lives.
             StartRun_BackgroundWorkers.Add(srh);
-            var result = MessageBox.Show("AutoSequencing Started.", "AutoSequencerXmlEditor");
+            MessageBox.Show("AutoSequencing Started.", "AutoSequencerXmlEditor");
         }
 
         private void Exit_Button_Click(object sender, RoutedEventArgs e)

@@ -151,11 +151,11 @@ namespace WpfApp1
         {
             if (Error == true)
             {
-                var result = MessageBox.Show(Message, "ERROR in AutoSequencerXmlEditor", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(Message, "ERROR in AutoSequencerXmlEditor", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             else
             {
-                var result = MessageBox.Show(Message, "Results from AutoSequencerXmlEditor", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(Message, "Results from AutoSequencerXmlEditor", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
     }
